@@ -115,6 +115,16 @@ namespace SSR.Formats.Tests
         }
 
         [Fact]
+        public void HexToBin_KeepsHighestAddress_WhenRecordsAreOutOfOrder()
+        {
+            byte[] image = RenvoTo.HexToBin(WriteFile(".hex", Data10, Data0, EndOfFile));
+
+            Assert.Equal(20, image.Length);
+            Assert.Equal(new byte[] { 0x00, 0x11, 0x22, 0x33 }, image[0..4]);
+            Assert.Equal(new byte[] { 0x44, 0x55, 0x66, 0x77 }, image[16..]);
+        }
+
+        [Fact]
         public void HexToBin_ReturnsNullOnChecksumMismatch()
         {
             Assert.Null(RenvoTo.HexToBin(WriteFile(".hex", ":040000000011223397", EndOfFile)));

@@ -289,7 +289,7 @@ namespace Intel.SSR.Formats.RenvoTo
                         {
                             pFlash[offset + offsetHigh + counter] = (Byte)((ASCIItoHEX(line[lineCounter++]) << 4) + ASCIItoHEX(line[lineCounter++]));
                             calSum += pFlash[offset + offsetHigh + counter];
-                           
+                            if (offset + offsetHigh + counter > highestAddress)
                                 highestAddress = offset + offsetHigh + counter;
                         }
 
