@@ -19,11 +19,11 @@ namespace Intel.SSR.Common.Data
         /// <summary>
         /// Initializes a new instance of the <see cref="BitsData"/> class.
         /// </summary>
-        /// <param name="data">The text to hold.</param>
-        /// <param name="isHex">if set to <c>true</c> the text is hex digits, two a byte; otherwise its ASCII bytes are held.</param>
+        /// <param name="data">The hex digits, two a byte.</param>
+        /// <param name="isHex">Set to <c>true</c>: the only form RenvoTo reads, hex text.</param>
         public BitsData(string data, bool isHex)
         {
-            this.Data = isHex ? Convert.FromHexString(data) : System.Text.Encoding.ASCII.GetBytes(data);
+            this.Data = Convert.FromHexString(data);
         }
 
         /// <summary>
