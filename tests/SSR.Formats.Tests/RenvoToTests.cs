@@ -45,6 +45,10 @@ namespace SSR.Formats.Tests
             Assert.Equal(Data10, records[1].Line);
             Assert.Equal(new byte[] { 0x04, 0x00, 0x10, 0x00, 0x44, 0x55, 0x66, 0x77, 0x76 }, records[1].LineHexBuffer.Data);
             Assert.Equal(1, records[2].RecordType);
+
+            string lineFeedOnly = WriteFile(".hex");
+            File.WriteAllText(lineFeedOnly, Data0 + "\n" + Data10 + "\n" + EndOfFile + "\n");
+            Assert.Equal(new[] { Data0, Data10, EndOfFile }, new RenvoTo(lineFeedOnly).ReadFile(true).ConvertAll(r => r.Line));
         }
 
         [Fact]
@@ -104,8 +108,9 @@ namespace SSR.Formats.Tests
         [Fact]
         public void HexToBin_FillsGapsWithFF_AndAppliesSegmentAndLinearAddressRecords()
         {
-            // segment 0x0001 moves the next record to 0x10; linear 0x0000 moves the one after back to its own address
-            byte[] image = RenvoTo.HexToBin(WriteFile(".hex", ":020000020001FB", Data0, ":020000040000FA", Data20, EndOfFile));
+            // segment 0x0001 moves the next record to 0x10; linear 0x0000 moves the one after back to its own address;
+            // a start linear address record (05) leaves the image as it is
+            byte[] image = RenvoTo.HexToBin(WriteFile(".hex", ":020000020001FB", Data0, ":020000040000FA", Data20, ":04000005000000CD2A", EndOfFile));
 
             Assert.Equal(0x24, image.Length);
             Assert.All(image[0..0x10], b => Assert.Equal(0xFF, b));
@@ -127,7 +132,10 @@ namespace SSR.Formats.Tests
         [Fact]
         public void HexToBin_ReturnsNullOnChecksumMismatch()
         {
-            Assert.Null(RenvoTo.HexToBin(WriteFile(".hex", ":040000000011223397", EndOfFile)));
+            string path = WriteFile(".hex", ":040000000011223397", EndOfFile);
+            Assert.Null(RenvoTo.HexToBin(path));
+            // the file is released, so it can be opened exclusively
+            new FileStream(path, FileMode.Open, FileAccess.ReadWrite, FileShare.None).Dispose();
         }
 
         [Fact]

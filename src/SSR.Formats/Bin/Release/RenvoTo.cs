@@ -329,7 +329,7 @@ namespace Intel.SSR.Formats.RenvoTo
                         offset = (addressHi << 8) + addressLo;
                         offset = offset << 16;
                     }
-                    if (recordType == 3)
+                    if (recordType == 3 || recordType == 5)
                     {
                         lineNumber++;
                     }
@@ -339,6 +339,7 @@ namespace Intel.SSR.Formats.RenvoTo
                         calSum = (Byte)(0x100 - calSum);
                         if (checkSum != calSum)
                         {
+                            hexFile.Close();
                             return null;
                         }
                         lineNumber++;
@@ -379,7 +380,7 @@ namespace Intel.SSR.Formats.RenvoTo
             string line = string.Empty;
 
             string[] lines;
-            char[] LF = new char[] { '\r' };
+            char[] LF = new char[] { '\r', '\n' };
 
 
             var textReader = new System.IO.StreamReader(PathToFile);
