@@ -262,7 +262,7 @@ namespace Intel.SSR.Formats.RenvoTo
                     line = sLine.ToCharArray();
 
                     if (line[lineCounter++] != ':')
-                        throw new Exception(string.Format("Error in Flash Hex File Line " + lineNumber.ToString(), new object[0]));
+                        throw new Exception("Error in Flash Hex File Line " + lineNumber.ToString());
 
                     byteCount = (Byte)((ASCIItoHEX(line[lineCounter++]) << 4) + ASCIItoHEX(line[lineCounter++]));
                     calSum += byteCount;
@@ -283,7 +283,7 @@ namespace Intel.SSR.Formats.RenvoTo
                         if (offset < 0 || (long)offset + offsetHigh + byteCount > pFlash.Length)
                         {
                             hexFile.Close();
-                            throw new Exception(string.Format("Error in Flash Hex File Line " + lineNumber.ToString(), new object[0]));
+                            throw new Exception("Error in Flash Hex File Line " + lineNumber.ToString());
                         }
                         for (counter = 0; counter < byteCount; counter++)
                         {
@@ -383,14 +383,9 @@ namespace Intel.SSR.Formats.RenvoTo
             char[] LF = new char[] { '\r', '\n' };
 
 
-            var textReader = new System.IO.StreamReader(PathToFile);
-            try
+            using (var textReader = new System.IO.StreamReader(PathToFile))
             {
                 line = textReader.ReadToEnd();
-            }
-            finally
-            {
-                if (textReader != null) ((IDisposable)textReader).Dispose();
             }
 
             try
