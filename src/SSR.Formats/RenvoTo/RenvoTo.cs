@@ -218,7 +218,7 @@ namespace Intel.SSR.Formats.RenvoTo
         {
             Byte byteCount, addressHi, addressLo;
             int offset, offsetHigh;
-            Byte checkSum, recordType, calSum, convertedBytes;
+            Byte checkSum, recordType, calSum;
             Int32 lineNumber;
             Int32 lineCounter = 0; 
             char[] line = new Char[512];
@@ -250,7 +250,7 @@ namespace Intel.SSR.Formats.RenvoTo
             {
                 lineNumber = 0;
                 offset = 0;
-                for (counter = 0; counter < ((fileLength) + 1024); counter++)
+                for (counter = 0; counter < pFlash.Length; counter++)
                     pFlash[counter] = 0xff;
                 while (true)
                 {
