@@ -217,7 +217,7 @@ namespace Intel.SSR.Formats.RenvoTo
         public static byte[] HexToBin(string pathToFile)
         {
             Byte byteCount, addressHi, addressLo;
-            int offset, offsetHigh;
+            int offset, address;
             Byte checkSum, recordType, calSum;
             Int32 lineNumber;
             Int32 lineCounter = 0; 
@@ -276,21 +276,21 @@ namespace Intel.SSR.Formats.RenvoTo
                     recordType = (Byte)((ASCIItoHEX(line[lineCounter++]) << 4) + ASCIItoHEX(line[lineCounter++]));
                     calSum +=recordType;
 
-                    offsetHigh = (addressHi << 8) + addressLo;
+                    address = (addressHi << 8) + addressLo;
 
                     if (recordType == 0)
                     {
-                        if (offset < 0 || (long)offset + offsetHigh + byteCount > pFlash.Length)
+                        if (offset < 0 || (long)offset + address + byteCount > pFlash.Length)
                         {
                             hexFile.Close();
                             throw new Exception("Error in Flash Hex File Line " + lineNumber.ToString());
                         }
                         for (counter = 0; counter < byteCount; counter++)
                         {
-                            pFlash[offset + offsetHigh + counter] = (Byte)((ASCIItoHEX(line[lineCounter++]) << 4) + ASCIItoHEX(line[lineCounter++]));
-                            calSum += pFlash[offset + offsetHigh + counter];
-                            if (offset + offsetHigh + counter > highestAddress)
-                                highestAddress = offset + offsetHigh + counter;
+                            pFlash[offset + address + counter] = (Byte)((ASCIItoHEX(line[lineCounter++]) << 4) + ASCIItoHEX(line[lineCounter++]));
+                            calSum += pFlash[offset + address + counter];
+                            if (offset + address + counter > highestAddress)
+                                highestAddress = offset + address + counter;
                         }
 
                     }
@@ -380,7 +380,7 @@ namespace Intel.SSR.Formats.RenvoTo
             string line = string.Empty;
 
             string[] lines;
-            char[] LF = new char[] { '\r', '\n' };
+            char[] lineBreaks = new char[] { '\r', '\n' };
 
 
             using (var textReader = new System.IO.StreamReader(PathToFile))
@@ -391,7 +391,7 @@ namespace Intel.SSR.Formats.RenvoTo
             try
             {
                 //Read from file
-               lines = line.Split(LF);
+               lines = line.Split(lineBreaks);
 
                 foreach (var l in lines.Where(n => n.Length > 0).ToArray())
                 {
